@@ -1,0 +1,29 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.ServiceModel;
+using System.ServiceModel.DomainServices.Client;
+using ProductEditorSettings.ProductEditorSettingsService;
+
+namespace ProductEditorSettings.ViewModels
+{
+    public class ViewModelLocator
+    {
+
+        /// <summary>
+        /// Static, so every locator instance shares one view model.
+        /// </summary>
+        private static SettingsViewModel _ptViewModel;
+        
+
+        public SettingsViewModel PTViewModel
+        {
+             get 
+             {
+                 // Created on the first read; later reads return that same instance.
+                 if (_ptViewModel == null) _ptViewModel = new SettingsViewModel();
+                return _ptViewModel;
+            }
+        }
+
+    }
+}
