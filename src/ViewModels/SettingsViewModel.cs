@@ -11,6 +11,7 @@ using System.Xml.Linq;
 using System.Windows;
 using System.ServiceModel;
 using SilverlightCRMHelper;
+using AttributeCollection = SilverlightCRMHelper.Model.AttributeCollection;
 
 namespace ProductEditorSettings.ViewModels
 {

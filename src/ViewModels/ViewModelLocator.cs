@@ -1,8 +1,6 @@
 using System.Windows;
-using System.Windows.Controls;
 using System.ServiceModel;
 using System.ServiceModel.DomainServices.Client;
-using ProductEditorSettings.ProductEditorSettingsService;
 
 namespace ProductEditorSettings.ViewModels
 {
