@@ -407,6 +407,8 @@ namespace ProductEditorSettings.ViewModels
 
         void Service_UpdateCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            // Detach, or the next save's settings update would come back here and publish again.
+            Service.UpdateCompleted -= Service_UpdateCompleted;
             this.LoadingText = "The new configuration is being Published ! Please Wait";
 
             // Publishes the parent entity whose form was changed. For "Order Product" this is the
@@ -695,7 +697,7 @@ namespace ProductEditorSettings.ViewModels
                 }
             }
 
-            if (records.Count == 0 || SelectAttributes.Count == 0)
+            if (records.Count == 0 || SelectedAttributes.Count == 0)
             {
                 List<String> _defaultattributes = new List<string>() { "isproductoverridden",
                 "productid","productdescription","priceperunit",
