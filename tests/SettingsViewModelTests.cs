@@ -191,6 +191,19 @@ namespace ProductEditorSettings.Tests
         }
 
         [Fact]
+        public void SaveStopsWhenTheFormUpdateFails()
+        {
+            SettingsViewModel viewModel = Load();
+            // An organization that no longer holds the loaded form.
+            viewModel.Service = SilverlightUtility.GetSoapService();
+
+            UiThread.Run(() => viewModel.SaveLayoutXmlCommand.Execute(null));
+
+            Assert.Empty(viewModel.Service.Published);
+            Assert.False(viewModel.ShowBusyIndicator);
+        }
+
+        [Fact]
         public void LoadingAProductSelectsItsSavedLayout()
         {
             SettingsViewModel viewModel = Load();

@@ -393,8 +393,8 @@ namespace ProductEditorSettings.ViewModels
         /// <summary>
         /// Save runs as a chain of async steps: look up the settings record, create or update it,
         /// add the tab to the form, update the form, then publish the parent entity. The busy
-        /// indicator is cleared only at the end of that chain, or in AddTabToForm when the tab
-        /// already exists.
+        /// indicator is cleared only at the end of that chain, in AddTabToForm when the tab
+        /// already exists, or where saving the settings or the form fails.
         /// </summary>
         void saveLayoutXml(Object param)
         {
@@ -409,6 +409,12 @@ namespace ProductEditorSettings.ViewModels
         {
             // Detach, or the next save's settings update would come back here and publish again.
             Service.UpdateCompleted -= Service_UpdateCompleted;
+            // A failed form update shows its error and ends the save without publishing.
+            if (CrmHelper.ShowError(e.Error))
+            {
+                this.ShowBusyIndicator = false;
+                return;
+            }
             this.LoadingText = "The new configuration is being Published ! Please Wait";
 
             // Publishes the parent entity whose form was changed. For "Order Product" this is the
@@ -507,7 +513,7 @@ namespace ProductEditorSettings.ViewModels
             // the form update's completion would come back here and call AddTabToForm a second
             // time.
             Service.UpdateCompleted -= cservice_UpdateCompleted;
-            AddTabToForm();
+            savecallback(!CrmHelper.ShowError(e.Error));
         }
 
         void AddTabToForm()
@@ -546,9 +552,15 @@ namespace ProductEditorSettings.ViewModels
 
         }
 
+        /// <summary>
+        /// A settings record that could not be saved ends the save, and the form is left alone.
+        /// </summary>
         void savecallback(bool _isCreated)
         {
-            AddTabToForm();
+            if (_isCreated)
+                AddTabToForm();
+            else
+                this.ShowBusyIndicator = false;
         }
 
         bool isValidAddition(object _seleted)
@@ -660,7 +672,7 @@ namespace ProductEditorSettings.ViewModels
         /// </summary>
         void getAttributes(CrmProduct _entityName)
         {
-            this.LoadingText = " Retrieving " + _entity + "Meta Data! Please Wait";
+            this.LoadingText = " Retrieving " + _entityName.DisplayName + " Meta Data! Please Wait";
             MetadataHelper.GetEntity(this.Service, _entityName.ProductName, EntityFilters.Attributes, Guid.Empty, true, (e) => this.getEntityMetadata(e));
 
             if (SelectedAttributes != null)
@@ -697,7 +709,7 @@ namespace ProductEditorSettings.ViewModels
                 }
             }
 
-            if (records.Count == 0 || SelectedAttributes.Count == 0)
+            if (records == null || records.Count == 0 || SelectedAttributes.Count == 0)
             {
                 List<String> _defaultattributes = new List<string>() { "isproductoverridden",
                 "productid","productdescription","priceperunit",
