@@ -692,8 +692,7 @@ namespace ProductEditorSettings.ViewModels
                 XDocument productsSettingXML = XDocument.Parse(records[0]["lantebex_settingsxml"].ToString());
                 foreach (var ele in productsSettingXML.Descendants("cell"))
                 {
-                    ProductEditorAttributes att = Attributes.FirstOrDefault(a => a.LogicalName.ToLower() == ele.Attribute("name").Value.ToLower())
-                        as ProductEditorAttributes;
+                    ProductEditorAttributes att = Attributes.FirstOrDefault(a => a.LogicalName.ToLower() == ele.Attribute("name").Value.ToLower());
 
                     if (att != null)
                     {
@@ -719,7 +718,7 @@ namespace ProductEditorSettings.ViewModels
                 foreach (var s in _defaultattributes)
                 {
                     // The default names are lower case, so only the metadata side needs ToLower.
-                    ProductEditorAttributes att = Attributes.FirstOrDefault(a => a.LogicalName.ToLower() == s) as ProductEditorAttributes;
+                    ProductEditorAttributes att = Attributes.FirstOrDefault(a => a.LogicalName.ToLower() == s);
                     if (att != null)
                     {
                         att.GridWidth = "100";
@@ -732,7 +731,7 @@ namespace ProductEditorSettings.ViewModels
             ProductEditorAttributes versionattr = Attributes.FirstOrDefault(a => a.LogicalName.ToLower() == "versionnumber");
             Attributes.Remove(versionattr);
 
-            // Raising Attribute change even
+            // Raising Attribute change event
             this.Attributes = Attributes;
             this.SelectedAttributes = SelectedAttributes;
             RetrieveFormXml();
