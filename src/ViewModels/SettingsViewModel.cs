@@ -458,7 +458,7 @@ namespace ProductEditorSettings.ViewModels
         /// grid element holding one row element with three cell elements, each carrying the
         /// column's logical name and width.
         /// </summary>
-        private void retrieveSettingsCallback(ObservableCollection<Entity> _entitites)
+        private void retrieveSettingsCallback(ObservableCollection<Entity> _entities)
         {
             XDocument settingsXML = new XDocument();
             XElement gridElement = new XElement("grid",
@@ -485,7 +485,7 @@ namespace ProductEditorSettings.ViewModels
 
             // There is one settings record per line-item entity, keyed by lantebex_name. With no
             // match a new record is created; otherwise only the first match is updated.
-            if (_entitites.Count == 0)
+            if (_entities.Count == 0)
             {
                 CrmHelper.CreateSettingsRecord(Service, _entity.LogicalName, settingsXML.ToString(),
                     (c) => this.savecallback(c));
@@ -494,8 +494,8 @@ namespace ProductEditorSettings.ViewModels
             {
                 var entity = new Entity
                 {
-                    Id = _entitites[0].Id,
-                    LogicalName = _entitites[0].LogicalName,
+                    Id = _entities[0].Id,
+                    LogicalName = _entities[0].LogicalName,
                     Attributes = new AttributeCollection
                     {
                         new SilverlightCRMHelper.Model.KeyValuePair<string, object>("lantebex_settingsxml", settingsXML.ToString())
@@ -531,7 +531,7 @@ namespace ProductEditorSettings.ViewModels
                 // The three strings join around the word "Product", which gives the tab the label
                 // "Product Editor" and the section the label "Product  Editor", with two spaces.
                 element.AddAfterSelf(XElement.Parse(strTabxml + "Product" + strTabLabel + "Product" + strTabDescrp));
-                var attrib = new Entity
+                var form = new Entity
                 {
                     Id = SelectedForm.Id,
                     LogicalName = SelectedForm.LogicalName,
@@ -541,7 +541,7 @@ namespace ProductEditorSettings.ViewModels
                     }
                 };
                 Service.UpdateCompleted += new EventHandler<AsyncCompletedEventArgs>(Service_UpdateCompleted);
-                Service.UpdateAsync(attrib);
+                Service.UpdateAsync(form);
                 MessageBox.Show("Sub-Grid Added Successfully");
             }
             else
@@ -555,20 +555,20 @@ namespace ProductEditorSettings.ViewModels
         /// <summary>
         /// A settings record that could not be saved ends the save, and the form is left alone.
         /// </summary>
-        void savecallback(bool _isCreated)
+        void savecallback(bool _isSaved)
         {
-            if (_isCreated)
+            if (_isSaved)
                 AddTabToForm();
             else
                 this.ShowBusyIndicator = false;
         }
 
-        bool isValidAddition(object _seleted)
+        bool isValidAddition(object _selected)
         {
             return (SelectAttributes != null && SelectAttributes.Count > 0);
         }
 
-        void setSelectedAttributes(Object _seleted)
+        void setSelectedAttributes(Object _selected)
         {
 
             // The available list is rebuilt as a new collection instead of being edited in place.
@@ -604,23 +604,23 @@ namespace ProductEditorSettings.ViewModels
 
 
             var _selectedAttributes = SelectedAttributes.ToList<ProductEditorAttributes>();
-            foreach (var _temp in _remove)
+            foreach (var item in _remove)
             {
                 // The argument is the list's raw selection, so any item that is not a
                 // ProductEditorAttributes is skipped.
-                if (_temp is ProductEditorAttributes)
+                if (item is ProductEditorAttributes)
                 {
-                    ProductEditorAttributes ateitem = _temp as ProductEditorAttributes;
+                    ProductEditorAttributes attribute = item as ProductEditorAttributes;
 
-                    if (!_defaultattributes.Contains(ateitem.LogicalName))
+                    if (!_defaultattributes.Contains(attribute.LogicalName))
                     {
-                        if (!Attributes.Contains(ateitem))
+                        if (!Attributes.Contains(attribute))
                         {
                             // Returned columns are appended at the end of Attributes instead of
                             // being placed back in display-name order.
-                            Attributes.Add(ateitem);
+                            Attributes.Add(attribute);
                         }
-                        _selectedAttributes.Remove(ateitem);
+                        _selectedAttributes.Remove(attribute);
                     }
                 }
             }
@@ -629,9 +629,9 @@ namespace ProductEditorSettings.ViewModels
             SelectedAttributes = _selectedAttributes.ToObservableCollection<ProductEditorAttributes>();
         }
 
-        bool isValidProduct(CrmProduct productName)
+        bool isValidProduct(CrmProduct product)
         {
-            return productName != null;
+            return product != null;
         }
 
         void getCrmProducts()
@@ -670,10 +670,10 @@ namespace ProductEditorSettings.ViewModels
         /// the parent entity's forms, and finally the tabs of the first form. Clearing the selected
         /// columns here lets the settings callback fill them again for the new product.
         /// </summary>
-        void getAttributes(CrmProduct _entityName)
+        void getAttributes(CrmProduct _product)
         {
-            this.LoadingText = " Retrieving " + _entityName.DisplayName + " Meta Data! Please Wait";
-            MetadataHelper.GetEntity(this.Service, _entityName.ProductName, EntityFilters.Attributes, Guid.Empty, true, (e) => this.getEntityMetadata(e));
+            this.LoadingText = " Retrieving " + _product.DisplayName + " Meta Data! Please Wait";
+            MetadataHelper.GetEntity(this.Service, _product.ProductName, EntityFilters.Attributes, Guid.Empty, true, (e) => this.getEntityMetadata(e));
 
             if (SelectedAttributes != null)
                 SelectedAttributes.Clear();
